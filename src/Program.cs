@@ -957,7 +957,7 @@ namespace SupportabilityPackUpdater
                 WriteToLog(tool.name);     // diag Write Tool Name
 
                 // If a tool is a folder containing multiple files, name and other elements appear only once and file element will appear multiple times.
-                while (catalogReader.ReadToNextSibling("file"))
+                while (catalogReader.IsStartElement("file") || catalogReader.ReadToNextSibling("file"))
                 {
 
                     catalogReader.ReadToFollowing("filename");
