@@ -13,7 +13,6 @@ import base64
 import http.server
 import io
 import os
-import socketserver
 import ssl
 import subprocess
 import zipfile
@@ -111,11 +110,7 @@ def main():
     parser.add_argument("--auth", help="USER:PASSWORD that the proxy asks for")
     args = parser.parse_args()
 
-    server = socketserver.ThreadingTCPServer(("127.0.0.1", args.port), Handler, bind_and_activate=False)
-    server.allow_reuse_address = True
-    server.daemon_threads = True
-    server.server_bind()
-    server.server_activate()
+    server = http.server.ThreadingHTTPServer(("127.0.0.1", args.port), Handler)
     server.site = os.path.abspath(args.site)
     server.auth = args.auth
     server.tls = ssl.SSLContext(ssl.PROTOCOL_TLS_SERVER)
