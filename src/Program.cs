@@ -292,7 +292,8 @@ namespace SupportabilityPackUpdater
                     WriteToLog("Old catalog zip deleted");
                 }
 
-                var zipFiles = Directory.EnumerateFiles(".", "*.zip", SearchOption.AllDirectories);
+                // leftover zips are the tool packages unpacked under .\Tools; other zips in the working folder are the user's
+                var zipFiles = Directory.Exists("Tools") ? Directory.EnumerateFiles("Tools", "*.zip", SearchOption.AllDirectories) : new string[0];
                 foreach(var zipFile in zipFiles)
                 {
                     File.Delete(zipFile);
@@ -1303,7 +1304,7 @@ namespace SupportabilityPackUpdater
                         // Extract the zipped files to their zip file locations. i.e. bin.zip to the bin folder
                         string unzipPath;
                         lastIdx = zipFile.LastIndexOf('/');
-                        if (lastIdx <= 0)
+                        if (zipFile.LastIndexOf('\\') > lastIdx)    // sub-folders may be joined with \ after a catalog path with /
                         {
                             lastIdx = zipFile.LastIndexOf('\\');
                         }

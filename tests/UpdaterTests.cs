@@ -201,10 +201,12 @@ namespace SupportabilityPackUpdater.Tests
             p.Catalog(p.ExeHash, "");
             Pack.Write(Path.Combine(p.Temp, "catalog.xml"), "<catalog/>");
             string leftover = p.PackFile("Tools/Scout/left.zip", "zip");
+            string mine = p.PackFile("mine.zip", "mine");
 
             p.Run(p.Proxy);
             Assert.Contains("Old catalog deleted", p.Log);
             Assert.False(File.Exists(leftover));
+            Assert.True(File.Exists(mine));
         }
 
         [Fact]
