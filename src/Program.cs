@@ -136,8 +136,8 @@ namespace SupportabilityPackUpdater
                     }
                 }
 
-                WriteToLog2("");
-                WriteToLog2("*********************");
+                WriteToLogWithoutTimestamp("");
+                WriteToLogWithoutTimestamp("*********************");
                 WriteToLog("Copyright©2019 Obrotro Systems, Inc.");
                 WriteToLog("Supportability Pack Updater -", "v" + GetAssemblyFileVersion());
                 WriteToLog("Command line parameters: ", GetCommandLineOptionString(args));
@@ -203,7 +203,7 @@ namespace SupportabilityPackUpdater
                 Console.WriteLine("Please help us improve it by providing feedback at https://feedback.example/supportabilitypack.");
 
                 WriteToLog("Updater exited");
-                WriteToLog2("\n");
+                WriteToLogWithoutTimestamp("\n");
             }
             catch (Exception e)
             {
@@ -222,7 +222,7 @@ namespace SupportabilityPackUpdater
                 }
 
                 WriteToLog("Updater terminated");
-                WriteToLog2("\n");
+                WriteToLogWithoutTimestamp("\n");
             }
 
         }
@@ -617,7 +617,7 @@ namespace SupportabilityPackUpdater
         /// <param name="logString"></param>
         /// <param name="logString1"></param>
         /// <param name="logString2"></param>
-        static private void WriteToLog2(string logString, string logString1 = null, string logString2 = null)
+        static private void WriteToLogWithoutTimestamp(string logString, string logString1 = null, string logString2 = null)
         {   // write log file for debugging
             try
             {
@@ -1229,7 +1229,7 @@ namespace SupportabilityPackUpdater
             catch (Exception e)
             {
                 WriteToLog("  Failed to update, Error:");
-                WriteToLog2(e.ToString());
+                WriteToLogWithoutTimestamp(e.ToString());
                 Console.WriteLine("Failed to get latest version: {0}", toolForUpdate.name);
                 bUpdateSucceed = false;
             }
@@ -1349,7 +1349,7 @@ namespace SupportabilityPackUpdater
             catch (Exception e)
             {
                 WriteToLog("  Failed to download tool, Error: ");
-                WriteToLog2(e.ToString());
+                WriteToLogWithoutTimestamp(e.ToString());
                 bDownloadSucceed = false;
             }
 
