@@ -44,7 +44,7 @@ namespace SupportabilityPackUpdater
 
         // proxy
         static bool bProxyFound = false;
-        static System.Net.IWebProxy IProxy = null;
+        static System.Net.IWebProxy webProxy = null;
         static System.Net.NetworkCredential proxyCred = null;
 
         static string proxyHostAddress = "";
@@ -429,7 +429,7 @@ namespace SupportabilityPackUpdater
             // explicit proxy mode
             if (proxyHostAddress.Length > 0 && proxyHostPort.Length > 0 && proxyUserName.Length == 0 && (proxyUserPasswd.Length == 0))
             {
-                IProxy = new WebProxy(proxyHostAddress, Int32.Parse(proxyHostPort));
+                webProxy = new WebProxy(proxyHostAddress, Int32.Parse(proxyHostPort));
                 bProxyFound = true;
             }
             else if (proxyHostAddress.Length > 0 && proxyHostPort.Length > 0 && proxyUserName.Length > 0)    // explicit proxy mode with authentication
@@ -448,9 +448,9 @@ namespace SupportabilityPackUpdater
                     CreateSecureStringFromPassword();
                 }
 
-                IProxy = new WebProxy(proxyHostAddress, Int32.Parse(proxyHostPort));
+                webProxy = new WebProxy(proxyHostAddress, Int32.Parse(proxyHostPort));
                 proxyCred = new NetworkCredential(proxyUserName, proxyUserPasswdSecureString);
-                IProxy.Credentials = proxyCred;
+                webProxy.Credentials = proxyCred;
                 bProxyFound = true;
             }
             else if (bProxyFound && proxyHostAddress.Length == 0 && proxyHostPort.Length == 0 && proxyUserName.Length > 0)    // passes in credential to use system default proxy
@@ -470,7 +470,7 @@ namespace SupportabilityPackUpdater
                 }
 
                 proxyCred = new NetworkCredential(proxyUserName, proxyUserPasswdSecureString);
-                IProxy.Credentials = proxyCred;
+                webProxy.Credentials = proxyCred;
             }
             else if (proxyHostAddress.Length == 0 && proxyHostPort.Length == 0 && proxyUserName.Length == 0 && proxyUserPasswd.Length == 0)    // default behavior
             {
@@ -505,7 +505,7 @@ namespace SupportabilityPackUpdater
 
             Console.WriteLine("System default proxy found, {0}:{1}", proxyHost, proxyPort);
             WriteToLog("System default proxy found, " + proxyHost + ":" + proxyPort);
-            IProxy = new WebProxy(proxyHost, proxyPort);
+            webProxy = new WebProxy(proxyHost, proxyPort);
             sysDefaultProxyHostAddress = proxyHost;
             sysDefaultProxyHostPort = proxyPort.ToString();
             bProxyFound = true;
@@ -519,7 +519,7 @@ namespace SupportabilityPackUpdater
         {
             string username = "Not specified";
 
-            if (IProxy == null) 
+            if (webProxy == null) 
             {
                 Console.WriteLine("No proxy setup found. Please refer to /help to pass proxy settings via command line.");
                 WriteToLog("No proxy setup found. Please refer to /help to pass proxy settings via command line.");
@@ -528,7 +528,7 @@ namespace SupportabilityPackUpdater
 
             if (proxyCred != null) 
             {
-                IProxy.Credentials = proxyCred;
+                webProxy.Credentials = proxyCred;
                 username = proxyCred.UserName;
             }
 
@@ -536,11 +536,11 @@ namespace SupportabilityPackUpdater
 
             System.Net.HttpWebRequest urlRequest = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(url);
             urlRequest.Timeout = 5000;  // timeout in milli-sec
-            urlRequest.Proxy = IProxy;
+            urlRequest.Proxy = webProxy;
             try
             {
-                string proxyHost = IProxy.GetProxy(urlRequest.RequestUri).Host;
-                int proxyPort = IProxy.GetProxy(urlRequest.RequestUri).Port;
+                string proxyHost = webProxy.GetProxy(urlRequest.RequestUri).Host;
+                int proxyPort = webProxy.GetProxy(urlRequest.RequestUri).Port;
                 if (url == "https://" + proxyHost)
                 {
                     Console.WriteLine("No default proxy found in the system.");
@@ -646,7 +646,7 @@ namespace SupportabilityPackUpdater
             {   
                 WebClient webClient = new WebClient();
                 if (bProxyFound)
-                    webClient.Proxy = IProxy;
+                    webClient.Proxy = webProxy;
                 // doesn't need to remove the same catalog file because the extracting location is temp folder which is empty
                 webClient.DownloadFile(ctxUrl, filename);
 
@@ -685,7 +685,7 @@ namespace SupportabilityPackUpdater
                     File.Delete(updaterZip);
                 WebClient webClient = new WebClient();
                 if (bProxyFound)
-                    webClient.Proxy = IProxy;
+                    webClient.Proxy = webProxy;
                 webClient.DownloadFile(updaterURL + bypassAuth, updaterZip);
                 WriteToLog("Updater downloaded");
 
@@ -1250,7 +1250,7 @@ namespace SupportabilityPackUpdater
 
             WebClient webClient = new WebClient();
             if (bProxyFound)
-                webClient.Proxy = IProxy;
+                webClient.Proxy = webProxy;
 
             try
             {
