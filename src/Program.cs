@@ -366,18 +366,16 @@ namespace SupportabilityPackUpdater
         /// </summary>
         static void CreateSecureStringFromPassword()
         {
-            //string to save secure string from proxyUserPasswd
             try
             {
-                string password = proxyUserPasswd;
-                foreach (char c in password)
+                foreach (char c in proxyUserPasswd)
                 {
                     proxyUserPasswdSecureString.AppendChar(c);
                 }
             }
             finally // delete plain text password from memory
             {
-                FreeGCHandleAndZeroMemory(gcHandle, (proxyUserPasswd.Length) * 2);
+                FreeGCHandleAndZeroMemory(gcHandle, proxyUserPasswd.Length * 2);
                 proxyUserPasswd = "";
             }
         }
@@ -490,7 +488,7 @@ namespace SupportabilityPackUpdater
         {
             string spURL = "https://" + "support.obrotro.com";
 
-            System.Net.HttpWebRequest urlRequest = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(spURL);
+            System.Net.WebRequest urlRequest = System.Net.WebRequest.Create(spURL);
             urlRequest.Timeout = 5000;  // timeout in milli-sec
             urlRequest.Proxy = System.Net.WebRequest.GetSystemWebProxy();
 
@@ -534,7 +532,7 @@ namespace SupportabilityPackUpdater
 
             string url = "https://" + "support.obrotro.com";
 
-            System.Net.HttpWebRequest urlRequest = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(url);
+            System.Net.WebRequest urlRequest = System.Net.WebRequest.Create(url);
             urlRequest.Timeout = 5000;  // timeout in milli-sec
             urlRequest.Proxy = webProxy;
             try
@@ -575,8 +573,7 @@ namespace SupportabilityPackUpdater
                 FileInfo fileinfo = new FileInfo(logFile);
                 if (fileinfo.Length > logFileMaxSize)
                 {
-                    DateTime dt = DateTime.Now;
-                    DateTime localTime = dt.ToLocalTime();
+                    DateTime localTime = DateTime.Now.ToLocalTime();
                     if (!Directory.Exists(toolBackupFolder))
                     {
                         Directory.CreateDirectory(toolBackupFolder);
@@ -597,8 +594,7 @@ namespace SupportabilityPackUpdater
             {
                 using (StreamWriter w = File.AppendText(logFile))
                 {
-                    DateTime dt = DateTime.Now;
-                    DateTime localTime = dt.ToLocalTime();
+                    DateTime localTime = DateTime.Now.ToLocalTime();
                     
                     w.WriteLine("{0} : {1} {2} {3}", localTime.ToString(), logString, logString1, logString2);
                 }
@@ -849,8 +845,7 @@ namespace SupportabilityPackUpdater
                                                         Directory.CreateDirectory(toolBackupFolder);
                                                         WriteToLog("Tool backup folder created");
                                                     }
-                                                    DateTime dt2 = DateTime.Now;
-                                                    DateTime localTime = dt2.ToLocalTime();
+                                                    DateTime localTime = DateTime.Now.ToLocalTime();
                                                     File.Move(updaterEXE + ".tmp", toolBackupFolder + "\\" + updaterEXE + localTime.ToString("yyyyMMddHHmmss"));
 
                                                     Console.WriteLine("{0} has been updated to new version. Please verify and re-launch.", updaterEXE);
@@ -981,7 +976,6 @@ namespace SupportabilityPackUpdater
 
                         tool.file = fn;
                         tool.timestamp = catalogReader.ReadElementContentAsString();    // Unix Timestamp UTC
-                        tool.hash = "";
                         tool.hash = catalogReader.ReadElementContentAsString();
 
                         WriteToLog(" ", tool.file);     // diag Write Tool File name
@@ -1073,13 +1067,13 @@ namespace SupportabilityPackUpdater
             // used for timestamp verification
             DateTime LocalLastModifiedTime;
             DateTime CatalogLastModifiedTime;
-            DateTime timeStart1 = new DateTime(1970, 1, 1); // starting time for unix style timestamps
+            DateTime timeStart = new DateTime(1970, 1, 1); // starting time for unix style timestamps
             long TimeStamp;
             int UTC = 14400;    // 4 hours offset in seconds applied to the catalog timestamp
             string LocalFileMd5Hash;
 
             long.TryParse(catalogTool.timestamp, out TimeStamp);
-            CatalogLastModifiedTime = timeStart1.AddSeconds(TimeStamp - UTC);
+            CatalogLastModifiedTime = timeStart.AddSeconds(TimeStamp - UTC);
 
             string fn = catalogTool.path + catalogTool.file;
 
@@ -1134,8 +1128,7 @@ namespace SupportabilityPackUpdater
                     return false;
                 }
 
-                DateTime dtUpdate1 = DateTime.Now;
-                DateTime updateTime = dtUpdate1.ToLocalTime();
+                DateTime updateTime = DateTime.Now.ToLocalTime();
 
                 // backup old version
                 // only backup the old tool when the tool folder exists
